@@ -1,3 +1,4 @@
+using BelnoTia.App.Configuration;
 using BelnoTia.App.Data;
 using BelnoTia.App.Models;
 
@@ -39,16 +40,16 @@ public sealed class DailyQueueAutomationService
             var now = _timeProvider.GetUtcNow();
             var day = _calendar.GetDayUtcRange(now);
             var month = _calendar.GetMonthUtcRange(now);
-            // Both caps go to the repository together with the day and month bounds. The values
-            // are 2 per hour and 60 per day.
+            // Both caps go to the repository together with the day and month bounds: codes
+            // queued per day, and redemptions per month.
             var request = new DailyQueueAllocationRequest(
                 now,
                 day.Start,
                 day.End,
                 month.Start,
                 month.End,
-                HourlyQueueVisibilityCap: 2,
-                DailyQueueVisibilityCap: 60);
+                DailyTarget: RewardPolicy.DailyQueueTarget,
+                MonthlyLimit: RewardPolicy.MonthlyRedemptionLimit);
             var promoted = await _repository
                 .AllocateDailyQueueAsync(request, cancellationToken)
                 .ConfigureAwait(false);

@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using BelnoTia.App.Data;
 using BelnoTia.App.Models;
@@ -107,8 +108,7 @@ public sealed class DatabaseEditorService(
         }
 
         // The URL is trimmed before parsing and is stored in its normalised AbsoluteUri form.
-        if (!Uri.TryCreate(row.Url?.Trim(), UriKind.Absolute, out var uri) ||
-            (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+        if (!TryParseRewardUrl(row.Url, out var uri))
         {
             throw Invalid(row, "Url must be an absolute HTTP or HTTPS URL.");
         }
@@ -152,19 +152,36 @@ public sealed class DatabaseEditorService(
             return null;
         }
 
-        // Text is parsed with the current culture, the same culture Format uses. An offset written
-        // in the text is honoured; otherwise the local offset is assumed.
-        if (!DateTimeOffset.TryParse(
-            value.Trim(),
-            CultureInfo.CurrentCulture,
-            DateTimeStyles.AllowWhiteSpaces,
-            out var parsed))
+        if (!TryParseLocalTimestamp(value, out var parsed))
         {
             throw Invalid(row, $"{field} is not a valid local timestamp.");
         }
 
+        return parsed;
+    }
+
+    /// <summary>
+    /// The URL rule the spreadsheet import shares: trimmed, then an absolute http or https URL.
+    /// </summary>
+    internal static bool TryParseRewardUrl(string? value, [NotNullWhen(true)] out Uri? uri) =>
+        Uri.TryCreate(value?.Trim(), UriKind.Absolute, out uri) &&
+        (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+
+    /// <summary>
+    /// Also how the spreadsheet import reads a DateScanned cell that holds text.
+    /// </summary>
+    internal static bool TryParseLocalTimestamp(string value, out DateTimeOffset utc)
+    {
+        // Text is parsed with the current culture, the same culture Format uses. An offset written
+        // in the text is honoured; otherwise the local offset is assumed.
+        var parsedOk = DateTimeOffset.TryParse(
+            value.Trim(),
+            CultureInfo.CurrentCulture,
+            DateTimeStyles.AllowWhiteSpaces,
+            out var parsed);
         // Parsed values are stored with a zero offset.
-        return parsed.ToUniversalTime();
+        utc = parsed.ToUniversalTime();
+        return parsedOk;
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ public sealed class QueueManagementService(
             ? QueueActionResult.Success()
             : QueueActionResult.Failure("The reward is no longer pending.");
 
-    public Task<RewardCodeRecord> QueueOldestPendingAsync(
+    public Task<RewardCodeRecord?> QueueOldestPendingAsync(
         CancellationToken cancellationToken = default) =>
         repository.QueueOldestPendingAsync(
             _timeProvider.GetUtcNow(),
