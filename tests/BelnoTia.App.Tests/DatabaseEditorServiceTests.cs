@@ -1,4 +1,5 @@
 using System.Globalization;
+using BelnoTia.App.Data;
 using BelnoTia.App.Models;
 using BelnoTia.App.Presentation;
 using BelnoTia.App.Services;
@@ -66,6 +67,26 @@ public sealed class DatabaseEditorServiceTests
         }
 
         Assert.Equal(before, await db.Repository.GetAllAsync());
+    }
+
+    [Fact]
+    public async Task Loading_a_stored_value_that_cannot_be_read_names_the_record_and_column()
+    {
+        using var db = new TestDatabase();
+        await db.AddAsync(Record("BROKEN"));
+        var id = (await db.GetAsync("BROKEN")).RewardCodeId;
+        using (var connection = db.Factory.CreateConnection())
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "UPDATE RewardCodes SET DateQueued = 'last Tuesday'";
+            command.ExecuteNonQuery();
+        }
+
+        var unreadable = await Assert.ThrowsAsync<RewardCodeDataException>(() => Editor(db).LoadAsync());
+
+        Assert.Contains($"Record {id}", unreadable.Message);
+        Assert.Contains("DateQueued", unreadable.Message);
     }
 
     [Fact]
