@@ -107,13 +107,9 @@ public sealed class SpreadsheetImportService(
                 else
                 {
                     var dateScanned = dateColumn is null ? null : ReadDateScanned(row.Cell(dateColumn.Value));
-                    outcome = dateScanned is null
-                        ? SpreadsheetImportOutcome.ImportedWithWarning
-                        : SpreadsheetImportOutcome.Imported;
-                    if (dateScanned is null)
-                    {
-                        message = "DateScanned is blank or not a date; the code was stored without it.";
-                    }
+                    (outcome, message) = dateScanned is null
+                        ? (SpreadsheetImportOutcome.ImportedWithWarning, "DateScanned is blank or not a date; the code was stored without it.")
+                        : (SpreadsheetImportOutcome.Imported, null);
 
                     records.Add(new RewardCodeRecord
                     {
