@@ -184,12 +184,17 @@ public partial class DashboardWindow : Window
         try
         {
             await _databaseEditorService.SaveAsync(DatabaseRows);
-            await _dailyQueueAutomation.AllocateAsync();
+            // The changes are stored by now, so an allocation failure must not report them unsaved.
+            var allocationSucceeded = await TryAllocateDailyAsync("Daily queue allocation after saving Database editor changes");
             await Task.WhenAll(RefreshMetricsAsync(), RefreshDatabaseAsync());
             // This line must follow the refresh, or the record-count message set there would
             // overwrite it.
             DatabaseMessage.Text = "Changes saved. Timestamps are shown in local time and stored as UTC.";
             DatabaseMessage.Visibility = Visibility.Visible;
+            if (!allocationSucceeded)
+            {
+                ShowAllocationError();
+            }
         }
         catch (DatabaseEditorValidationException validation)
         {
@@ -236,8 +241,13 @@ public partial class DashboardWindow : Window
         try
         {
             await _databaseEditorService.DeleteAsync(row.RewardCodeId);
-            await _dailyQueueAutomation.AllocateAsync();
+            // The record is gone by now, so an allocation failure must not report it undeleted.
+            var allocationSucceeded = await TryAllocateDailyAsync("Daily queue allocation after deleting Database editor record");
             await Task.WhenAll(RefreshMetricsAsync(), RefreshDatabaseAsync());
+            if (!allocationSucceeded)
+            {
+                ShowAllocationError();
+            }
         }
         catch (Exception exception)
         {
