@@ -15,7 +15,7 @@ public sealed class DatabaseEditorService(
     TimeProvider? timeProvider = null)
 {
     private const string DisplayFormat = "yyyy-MM-dd HH:mm:ss zzz";
-    private readonly IRewardCodeRepository repository = repository;
+    private readonly IRewardCodeRepository _repository = repository;
     private readonly TimeProvider _timeProvider =
         timeProvider ?? TimeProvider.System;
 
@@ -23,7 +23,7 @@ public sealed class DatabaseEditorService(
         CancellationToken cancellationToken = default)
     {
         IReadOnlyList<RewardCodeRecord> records =
-            await repository.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            await _repository.GetAllAsync(cancellationToken).ConfigureAwait(false);
         return records.Select(ToEditorRow).ToArray();
     }
 
@@ -60,7 +60,7 @@ public sealed class DatabaseEditorService(
 
         try
         {
-            await repository.SaveAllAsync(records, cancellationToken).ConfigureAwait(false);
+            await _repository.SaveAllAsync(records, cancellationToken).ConfigureAwait(false);
         }
         catch (RewardCodeDataException exception)
         {
@@ -76,7 +76,7 @@ public sealed class DatabaseEditorService(
     {
         // Unsaved rows have id 0, so non-positive ids are rejected without calling the repository.
         // A false result from the delete is reported the same way.
-        if (rewardCodeId <= 0 || !await repository.DeleteAsync(rewardCodeId, cancellationToken).ConfigureAwait(false))
+        if (rewardCodeId <= 0 || !await _repository.DeleteAsync(rewardCodeId, cancellationToken).ConfigureAwait(false))
         {
             throw new DatabaseEditorValidationException(
                 "The selected reward record no longer exists.");

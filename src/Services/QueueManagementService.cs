@@ -21,9 +21,9 @@ public sealed class QueueManagementService(
     IApplicationLogger? logger = null,
     CompletedQueueCleanupService? cleanupService = null)
 {
-    private readonly IRewardCodeRepository repository = repository;
-    private readonly IRewardBrowserLauncher browserLauncher = browserLauncher;
-    private readonly DailyQueueAutomationService dailyQueueAutomation =
+    private readonly IRewardCodeRepository _repository = repository;
+    private readonly IRewardBrowserLauncher _browserLauncher = browserLauncher;
+    private readonly DailyQueueAutomationService _dailyQueueAutomation =
         dailyQueueAutomation;
     private readonly TimeProvider _timeProvider = timeProvider ?? TimeProvider.System;
     private readonly IApplicationLogger _logger = logger ?? NullApplicationLogger.Instance;
@@ -53,14 +53,14 @@ public sealed class QueueManagementService(
     }
 
     public Task<IReadOnlyList<RewardCodeRecord>> GetVisibleAsync(CancellationToken cancellationToken = default) =>
-        repository.GetVisibleInQueueAsync(cancellationToken);
+        _repository.GetVisibleInQueueAsync(cancellationToken);
 
     /// <summary>
     /// A false result from the repository means the record was no longer pending when it was
     /// updated.
     /// </summary>
     public async Task<QueueActionResult> PromotePendingAsync(long rewardCodeId, CancellationToken cancellationToken = default) =>
-        await repository.PromotePendingToQueuedAsync(
+        await _repository.PromotePendingToQueuedAsync(
             rewardCodeId,
             _timeProvider.GetUtcNow(),
             cancellationToken).ConfigureAwait(false)
@@ -69,17 +69,17 @@ public sealed class QueueManagementService(
 
     public Task<RewardCodeRecord?> QueueOldestPendingAsync(
         CancellationToken cancellationToken = default) =>
-        repository.QueueOldestPendingAsync(
+        _repository.QueueOldestPendingAsync(
             _timeProvider.GetUtcNow(),
             cancellationToken);
 
     public Task<DailyQueueAllocationResult> AllocateDailyAsync(
         CancellationToken cancellationToken = default) =>
-        dailyQueueAutomation.AllocateAsync(cancellationToken);
+        _dailyQueueAutomation.AllocateAsync(cancellationToken);
 
     public async Task<QueueActionResult> OpenRewardAsync(long rewardCodeId, CancellationToken cancellationToken = default)
     {
-        var record = await repository.GetByIdAsync(rewardCodeId, cancellationToken).ConfigureAwait(false);
+        var record = await _repository.GetByIdAsync(rewardCodeId, cancellationToken).ConfigureAwait(false);
         if (record is null)
         {
             return QueueActionResult.Failure("The reward could not be found.");
@@ -87,7 +87,7 @@ public sealed class QueueManagementService(
 
         // The browser is launched before any status change, so a failed launch leaves the record
         // untouched.
-        if (!await browserLauncher.TryOpenAsync(record.Url, cancellationToken).ConfigureAwait(false))
+        if (!await _browserLauncher.TryOpenAsync(record.Url, cancellationToken).ConfigureAwait(false))
         {
             return QueueActionResult.Failure("Windows could not open the reward URL.");
         }
@@ -100,7 +100,7 @@ public sealed class QueueManagementService(
 
         // The status read above can be stale. A false result from this update means the record
         // changed in between.
-        return await repository.MarkQueuedAsRedeemedAsync(
+        return await _repository.MarkQueuedAsRedeemedAsync(
             rewardCodeId,
             _timeProvider.GetUtcNow(),
             cancellationToken).ConfigureAwait(false)
@@ -113,7 +113,7 @@ public sealed class QueueManagementService(
         CancellationToken cancellationToken = default)
     {
         var failedAt = _timeProvider.GetUtcNow();
-        var changed = await repository.MarkRedeemedAsFailedAsync(
+        var changed = await _repository.MarkRedeemedAsFailedAsync(
             rewardCodeId,
             failedAt,
             cancellationToken).ConfigureAwait(false);
@@ -137,7 +137,7 @@ public sealed class QueueManagementService(
         CancellationToken cancellationToken = default)
     {
         var repairedAt = _timeProvider.GetUtcNow();
-        var changed = await repository.MarkFailedAsRedeemedAsync(
+        var changed = await _repository.MarkFailedAsRedeemedAsync(
             rewardCodeId,
             repairedAt,
             cancellationToken).ConfigureAwait(false);
@@ -173,7 +173,7 @@ public sealed class QueueManagementService(
     {
         try
         {
-            await dailyQueueAutomation
+            await _dailyQueueAutomation
                 .AllocateAsync(cancellationToken)
                 .ConfigureAwait(false);
         }
