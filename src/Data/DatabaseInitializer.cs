@@ -1,5 +1,6 @@
 using System.IO;
 using Microsoft.Data.Sqlite;
+using BelnoTia.App.Models;
 using BelnoTia.App.Services;
 
 namespace BelnoTia.App.Data;
@@ -260,8 +261,9 @@ public sealed class DatabaseInitializer
         using SqliteTransaction transaction = connection.BeginTransaction();
         using SqliteCommand command = connection.CreateCommand();
         command.Transaction = transaction;
-        // HasExpectedTableDefinition checks this text; {0} and {4} render as 0 and 4. Changing
-        // columns or constraints requires updating those checks and CurrentSchemaVersion.
+        // HasExpectedTableDefinition checks this text, where the Status bounds render as 0 and 4.
+        // Changing columns, constraints or RewardStatus requires updating those checks and
+        // CurrentSchemaVersion.
         command.CommandText = $@"CREATE TABLE RewardCodes (
     RewardCodeId INTEGER PRIMARY KEY AUTOINCREMENT,
     RewardCode TEXT NOT NULL COLLATE NOCASE UNIQUE,
@@ -273,8 +275,8 @@ public sealed class DatabaseInitializer
     FailureDate TEXT NULL,
     LastStatusChanged TEXT NOT NULL,
     DateRemovedFromQueue TEXT NULL,
-    Status INTEGER NOT NULL DEFAULT {0}
-        CHECK (Status BETWEEN {0} AND {4}),
+    Status INTEGER NOT NULL DEFAULT {(int)RewardStatus.Pending}
+        CHECK (Status BETWEEN {(int)RewardStatus.Pending} AND {(int)RewardStatus.Invalid}),
     LastError TEXT NULL
 );
 
